@@ -1,0 +1,73 @@
+namespace X3
+{
+    using System;
+    using System.Collections;
+
+    internal class Program
+    {
+        private static void Configure(Hashtable d)
+        {
+        }
+
+        private static Action GetAction(string param)
+        {
+            Action load = Action.Load;
+            if (!string.IsNullOrEmpty(param))
+            {
+                // The letter counts only at index 0 or 1 after trimming, so "i", "-i" and "/i"
+                // select Install, while "-x-i" does not.
+                if ((param.ToLower().Trim().IndexOf('i') < 2) && (param.ToLower().Trim().IndexOf('i') > -1))
+                {
+                    load = Action.Install;
+                }
+                // Checked after Install, so an argument matching both letters, such as "iu",
+                // selects Uninstall.
+                if ((param.ToLower().Trim().IndexOf('u') < 2) && (param.ToLower().Trim().IndexOf('u') > -1))
+                {
+                    load = Action.Uninstall;
+                }
+            }
+            return load;
+        }
+
+        private static string MyName()
+        {
+            // Substring throws if the domain name lacks ".exe", because IndexOf then returns -1.
+            return AppDomain.CurrentDomain.FriendlyName.Substring(0, AppDomain.CurrentDomain.FriendlyName.IndexOf(".exe"));
+        }
+
+        private static void Game(ref Settings settings)
+        {
+            ChessEngine engine = new ChessEngine(ref settings);
+            engine.Info("3.16 (draw claims)");
+            // Reads first and tests Active afterwards, so at least one line is always processed.
+            do
+            {
+                Console.Out.Write(engine.PerformAction(Console.In.ReadLine()));
+            }
+            while (engine.Active);
+        }
+
+        private static void Main(string[] args)
+        {
+            Settings settings;
+            Hashtable d = new Hashtable();
+            Configure(d);
+            string param = "";
+            if (args.Length > 0)
+            {
+                param = args[0];
+            }
+            settings = new Settings(MyName(), d, GetAction(param));
+            if (settings.Action == Action.Load)
+            {
+                Game(ref settings);
+                if (settings.Status != Status.Failure)
+                {
+                    // Saves again only when the game did not fail.
+                    new Settings(MyName(), (Hashtable)settings, Action.Install);
+                }
+            }
+        }
+    }
+}
