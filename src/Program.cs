@@ -7,6 +7,11 @@ namespace X3
     {
         private static void Configure(Hashtable d)
         {
+            d["Generator"] = GeneratorType.Basic.ToString();
+            d["Hash"] = true.ToString();
+            d["Random"] = false.ToString();
+            d["Post"] = false.ToString();
+            d["Hard"] = false.ToString();
         }
 
         private static Action GetAction(string param)
@@ -32,8 +37,9 @@ namespace X3
 
         private static string MyName()
         {
-            // Substring throws if the domain name lacks ".exe", because IndexOf then returns -1.
-            return AppDomain.CurrentDomain.FriendlyName.Substring(0, AppDomain.CurrentDomain.FriendlyName.IndexOf(".exe"));
+            // The domain name ends in ".exe" on .NET Framework and has no extension on .NET; only a
+            // present ".exe" is cut off.
+            return AppDomain.CurrentDomain.FriendlyName.Replace(".exe", "");
         }
 
         private static void Game(ref Settings settings)
