@@ -188,7 +188,7 @@ namespace X3
 
         private string UserMove(string text)
         {
-            Move? move = board.Moves(Generator).Select(m => (Move?)m).FirstOrDefault(m => m.ToString() == text);
+            Move? move = Find(text);
             if (move == null)
             {
                 return $"Illegal move: {text}\n";
@@ -214,9 +214,11 @@ namespace X3
             }
             StringBuilder post = On("Post") ? new StringBuilder() : null;
             string bookMove = book ? Openings.GetMove(string.Concat(board.Played.Select(m => m.ToString().Substring(0, 4)))) : "";
-            Move? move = board.Moves(Generator).Select(m => (Move?)m).FirstOrDefault(m => m.ToString() == bookMove);
+            Move? move = Find(bookMove);
             if (move == null)
             {
+                // The clock's share for each move left in the control, with half of any lead over
+                // the opponent and half the increment.
                 int left = moves > 0 ? moves - (board.FullMoves - 1) % moves : 30;
                 Stopwatch watch = Stopwatch.StartNew();
                 move = search.Think(board, Generator, On("Hash"), On("Random"), (time * 10L + Math.Max(0, time - otim) * 5L) / (left + 1) + increment * 5L, post);
@@ -225,6 +227,8 @@ namespace X3
             board.Make(move.Value);
             return $"{post}move {move}\n{End()}";
         }
+
+        private Move? Find(string text) => board.Moves(Generator).Select(m => (Move?)m).FirstOrDefault(m => m.ToString() == text);
 
         private string End()
         {

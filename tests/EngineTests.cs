@@ -87,6 +87,7 @@ namespace X3
         public void PerftCountsAgreeForBothGenerators()
         {
             Assert.Equal("20\n8902\nBasic 97862 Incremental 97862 agree\n", Play("perft 1", "perft 3", Kiwipete, "test 3"));
+            Assert.Equal("Basic 9467 Incremental 9467 agree\n", Play("setboard r3k2r/Pppp1ppp/1b3nbN/nP6/BBP1P3/q4N2/Pp1P2PP/R2Q1RK1 w kq - 0 1", "test 3"));
             Assert.StartsWith("Incremental 8902 nodes", Play(Load(new Hashtable { ["Generator"] = "Incremental" }), "speed 3"));
         }
 
@@ -111,6 +112,13 @@ namespace X3
         {
             Assert.Equal("move e7e5\n", Play("new", "e2e4"));
             Assert.Equal("move d2d4\n", Play("new", "go"));
+        }
+
+        [Fact]
+        public void WhiteAndBlackSetTheSideToMoveAndX3TheOther()
+        {
+            Assert.EndsWith("\nWhite\n", Play("new", "white", "print"));
+            Assert.StartsWith("move ", Play("new", "time 100", "black", "e7e5"));
         }
 
         [Theory]
@@ -138,7 +146,7 @@ namespace X3
         [Theory]
         [InlineData("6k1/5ppp/8/8/8/8/8/R5K1 w - - 0 1", "a1a8", "1-0 {White mates}\n")]
         [InlineData("7k/8/6K1/8/8/8/5Q2/8 w - - 0 1", "f2f7", "1/2-1/2 {Stalemate}\n")]
-        [InlineData("8/8/8/4k3/8/8/3nK3/8 w - - 0 1", "e2d2", "1/2-1/2 {Insufficient material}\n")]
+        [InlineData("8/8/8/4k3/8/8/3nK3/7N w - - 0 1", "e2d2", "1/2-1/2 {Insufficient material}\n")]
         [InlineData("8/8/8/4k3/8/8/4K3/R7 w - - 99 80", "a1a2", "1/2-1/2 {50 move rule}\n")]
         [InlineData("8/8/8/4k3/8/8/4K3/R7 w - - 98 80", "a1a2", "move ")]
         public void GameEndsByTheRules(string fen, string move, string expected)
