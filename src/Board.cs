@@ -104,12 +104,12 @@ namespace X3
         /// <summary>
         /// Bits 1, 2, 4, 8: White's king side and queen side, then Black's.
         /// </summary>
-        public int Castling { get; private set; }
+        private int Castling { get; set; }
 
         /// <summary>
         /// The square that the last double pawn step passed, else 0.
         /// </summary>
-        public int EnPassant { get; private set; }
+        private int EnPassant { get; set; }
 
         public int HalfMoves { get; private set; }
 
@@ -254,7 +254,7 @@ namespace X3
 
         public bool InCheck(FigureColour colour) => Attacked(kings[(int)colour], Other(colour));
 
-        public bool Attacked(int square, FigureColour by)
+        private bool Attacked(int square, FigureColour by)
         {
             int pawn = Piece(by, FigureType.Pawn), back = by == FigureColour.White ? -12 : 12;
             if (Squares[square + back - 1] == pawn || Squares[square + back + 1] == pawn || KnightSteps.Any(s => Squares[square + s] == Piece(by, FigureType.Knight)))

@@ -171,7 +171,8 @@ namespace X3
                 case XBoardProtocolCommandType.Moves:
                     return string.Join(" ", board.Moves(Generator)) + "\n";
                 case XBoardProtocolCommandType.Test:
-                    long basic = board.Perft(Number(arg), GeneratorType.Basic), incremental = board.Perft(Number(arg), GeneratorType.Incremental);
+                    int depth = Number(arg);
+                    long basic = board.Perft(depth, GeneratorType.Basic), incremental = board.Perft(depth, GeneratorType.Incremental);
                     return $"Basic {basic} Incremental {incremental} {(basic == incremental ? "agree" : "differ")}\n";
                 case XBoardProtocolCommandType.Speed:
                     Stopwatch watch = Stopwatch.StartNew();
