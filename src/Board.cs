@@ -147,13 +147,12 @@ namespace X3
 
         private IEnumerable<Move> Staged()
         {
-            foreach (Move m in Pseudo(true, false).Where(Legal))
+            foreach (bool captures in new[] { true, false })
             {
-                yield return m;
-            }
-            foreach (Move m in Pseudo(false, true).Where(Legal))
-            {
-                yield return m;
+                foreach (Move m in Pseudo(captures, !captures).Where(Legal))
+                {
+                    yield return m;
+                }
             }
         }
 
@@ -286,7 +285,7 @@ namespace X3
             bool pawn = (p & 7) == (int)FigureType.Pawn;
             undos.Add((m, Squares[m.To], Castling, EnPassant, HalfMoves, Hash));
             HalfMoves = pawn || Squares[m.To] != 0 ? 0 : HalfMoves + 1;
-            Put(m.To, m.Type >= FigureType.Queen && m.Type <= FigureType.Knight ? Piece(Side, m.Type) : p);
+            Put(m.To, m.Promotes ? Piece(Side, m.Type) : p);
             Put(m.From, 0);
             if (pawn && m.To == EnPassant)
             {
@@ -294,9 +293,8 @@ namespace X3
             }
             if (m.Type == FigureType.KingSideCastle || m.Type == FigureType.QueenSideCastle)
             {
-                int rook = m.Type == FigureType.KingSideCastle ? m.From + 3 : m.From - 4;
-                Put((m.From + m.To) / 2, Squares[rook]);
-                Put(rook, 0);
+                Put((m.From + m.To) / 2, Squares[m.Rook]);
+                Put(m.Rook, 0);
             }
             if ((p & 7) == (int)FigureType.King)
             {
@@ -320,7 +318,7 @@ namespace X3
             undos.RemoveAt(undos.Count - 1);
             Side = Other(Side);
             FullMoves -= Side == FigureColour.Black ? 1 : 0;
-            int p = m.Type >= FigureType.Queen && m.Type <= FigureType.Knight ? Piece(Side, FigureType.Pawn) : Squares[m.To];
+            int p = m.Promotes ? Piece(Side, FigureType.Pawn) : Squares[m.To];
             Squares[m.From] = p;
             Squares[m.To] = u.Captured;
             if ((p & 7) == (int)FigureType.Pawn && m.To == u.EnPassant)
@@ -329,7 +327,7 @@ namespace X3
             }
             if (m.Type == FigureType.KingSideCastle || m.Type == FigureType.QueenSideCastle)
             {
-                Squares[m.Type == FigureType.KingSideCastle ? m.From + 3 : m.From - 4] = Squares[(m.From + m.To) / 2];
+                Squares[m.Rook] = Squares[(m.From + m.To) / 2];
                 Squares[(m.From + m.To) / 2] = 0;
             }
             if ((p & 7) == (int)FigureType.King)

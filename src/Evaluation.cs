@@ -67,7 +67,7 @@ namespace X3
                             int shelter = 0;
                             for (int step = -1; step <= 1; step++)
                             {
-                                shelter += board.Squares[square + forward + step] == (p & ~7) + (int)FigureType.Pawn ? 12 : 0;
+                                shelter += board.Squares[square + forward + step] == Board.Piece((FigureColour)(p >> 3), FigureType.Pawn) ? 12 : 0;
                             }
                             value += shelter + (rank == 0 && file != 3 && file != 4 ? 20 : 0) - rank * 20;
                         }

@@ -17,9 +17,16 @@ namespace X3
             Type = type;
         }
 
+        public bool Promotes => Type >= FigureType.Queen && Type <= FigureType.Knight;
+
+        /// <summary>
+        /// Where the rook of a castle stands before it.
+        /// </summary>
+        public int Rook => Type == FigureType.KingSideCastle ? From + 3 : From - 4;
+
         public override string ToString()
         {
-            string promotion = Type >= FigureType.Queen && Type <= FigureType.Knight ? " qrbn"[(int)Type - 1].ToString() : "";
+            string promotion = Promotes ? " qrbn"[(int)Type - 1].ToString() : "";
             return Board.Name(From) + Board.Name(To) + promotion;
         }
     }

@@ -11,8 +11,7 @@ namespace X3
     /// </summary>
     internal class Search
     {
-        public const int Mate = 30000;
-        private const int Infinity = 32000, Exact = 0, Lower = 1, Upper = 2, Size = 1 << 20;
+        private const int Mate = 30000, Infinity = 32000, Exact = 0, Lower = 1, Upper = 2, Size = 1 << 20;
 
         private readonly (ulong Key, int Depth, int Score, int Bound)[] table = new (ulong, int, int, int)[Size];
         private Board board;
@@ -22,7 +21,7 @@ namespace X3
         private Stopwatch clock;
 
         /// <summary>
-        /// The score of the last finished depth, for the side that moved.
+        /// The score of the last search, for the side to move at its root.
         /// </summary>
         public int Score { get; private set; }
 
@@ -72,8 +71,7 @@ namespace X3
                 return 0;
             }
             var entry = table[board.Hash % Size];
-            // Mate scores are kept relative to the position, and read back relative to the root.
-            int stored = Math.Abs(entry.Score) > Mate - 100 ? entry.Score - Math.Sign(entry.Score) * ply : entry.Score;
+            int stored = Shift(entry.Score, -ply);
             if (hash && entry.Key == board.Hash && entry.Depth >= depth
                 && (entry.Bound == Exact || (entry.Bound == Lower && stored >= beta) || (entry.Bound == Upper && stored <= alpha)))
             {
@@ -98,8 +96,7 @@ namespace X3
             }
             if (hash && !aborted)
             {
-                int kept = Math.Abs(best) > Mate - 100 ? best + Math.Sign(best) * ply : best;
-                table[board.Hash % Size] = (board.Hash, depth, kept, best <= start ? Upper : best >= beta ? Lower : Exact);
+                table[board.Hash % Size] = (board.Hash, depth, Shift(best, ply), best <= start ? Upper : best >= beta ? Lower : Exact);
             }
             return best;
         }
@@ -126,6 +123,12 @@ namespace X3
             }
             return best;
         }
+
+        /// <summary>
+        /// Mate scores are kept in the table relative to the position and read back relative to
+        /// the root: a mate score grows by ply when stored and shrinks by it when read.
+        /// </summary>
+        private static int Shift(int score, int ply) => Math.Abs(score) > Mate - 100 ? score + Math.Sign(score) * ply : score;
 
         /// <summary>
         /// Counts a node; true once the budget is spent.
