@@ -5,34 +5,34 @@ namespace X3
 
     internal class Program
     {
-        private static void Configure(Hashtable d)
+        private static void Configure(Hashtable defaults)
         {
-            d["Generator"] = GeneratorType.Basic.ToString();
-            d["Hash"] = true.ToString();
-            d["Random"] = false.ToString();
-            d["Post"] = false.ToString();
-            d["Hard"] = false.ToString();
+            defaults["Generator"] = GeneratorType.Basic.ToString();
+            defaults["Hash"] = true.ToString();
+            defaults["Random"] = false.ToString();
+            defaults["Post"] = false.ToString();
+            defaults["Hard"] = false.ToString();
         }
 
         private static Action GetAction(string param)
         {
-            Action load = Action.Load;
+            Action action = Action.Load;
             if (!string.IsNullOrEmpty(param))
             {
                 // The letter counts only at index 0 or 1 after trimming, so "i", "-i" and "/i"
                 // select Install, while "-x-i" does not.
                 if ((param.ToLower().Trim().IndexOf('i') < 2) && (param.ToLower().Trim().IndexOf('i') > -1))
                 {
-                    load = Action.Install;
+                    action = Action.Install;
                 }
                 // Checked after Install, so an argument matching both letters, such as "iu",
                 // selects Uninstall.
                 if ((param.ToLower().Trim().IndexOf('u') < 2) && (param.ToLower().Trim().IndexOf('u') > -1))
                 {
-                    load = Action.Uninstall;
+                    action = Action.Uninstall;
                 }
             }
-            return load;
+            return action;
         }
 
         private static string MyName()
@@ -57,21 +57,21 @@ namespace X3
         private static void Main(string[] args)
         {
             Settings settings;
-            Hashtable d = new Hashtable();
-            Configure(d);
+            Hashtable defaults = new Hashtable();
+            Configure(defaults);
             string param = "";
             if (args.Length > 0)
             {
                 param = args[0];
             }
-            settings = new Settings(MyName(), d, GetAction(param));
+            settings = new Settings(MyName(), defaults, GetAction(param));
             if (settings.Action == Action.Load)
             {
                 Game(ref settings);
                 if (settings.Status != Status.Failure)
                 {
                     // Saves again only when the game did not fail.
-                    new Settings(MyName(), (Hashtable)settings, Action.Install);
+                    new Settings(MyName(), settings, Action.Install);
                 }
             }
         }
