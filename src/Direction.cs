@@ -1,7 +1,7 @@
 namespace X3
 {
     /// <summary>
-    /// Directions used ti calculate offsets between
+    /// Directions used to calculate offsets between
     /// different positions on the game board.
     /// </summary>
     public enum Direction
