@@ -169,7 +169,7 @@ namespace X3
         private List<Move> Pseudo(bool captures, bool quiets)
         {
             List<Move> moves = new List<Move>();
-            int forward = Side == FigureColour.White ? 12 : -12;
+            int forward = Side == FigureColour.White ? (int)Direction.North : (int)Direction.South;
             for (int from = 26; from < 118; from++)
             {
                 int p = Squares[from];
@@ -255,7 +255,7 @@ namespace X3
 
         private bool Attacked(int square, FigureColour by)
         {
-            int pawn = Piece(by, FigureType.Pawn), back = by == FigureColour.White ? -12 : 12;
+            int pawn = Piece(by, FigureType.Pawn), back = by == FigureColour.White ? (int)Direction.South : (int)Direction.North;
             if (Squares[square + back - 1] == pawn || Squares[square + back + 1] == pawn || KnightSteps.Any(s => Squares[square + s] == Piece(by, FigureType.Knight)))
             {
                 return true;
@@ -281,7 +281,7 @@ namespace X3
 
         public void Make(Move m)
         {
-            int p = Squares[m.From], forward = Side == FigureColour.White ? 12 : -12;
+            int p = Squares[m.From], forward = Side == FigureColour.White ? (int)Direction.North : (int)Direction.South;
             bool pawn = (p & 7) == (int)FigureType.Pawn;
             undos.Add((m, Squares[m.To], Castling, EnPassant, HalfMoves, Hash));
             HalfMoves = pawn || Squares[m.To] != 0 ? 0 : HalfMoves + 1;
@@ -323,7 +323,7 @@ namespace X3
             Squares[m.To] = u.Captured;
             if ((p & 7) == (int)FigureType.Pawn && m.To == u.EnPassant)
             {
-                Squares[m.To - (Side == FigureColour.White ? 12 : -12)] = Piece(Other(Side), FigureType.Pawn);
+                Squares[m.To - (Side == FigureColour.White ? (int)Direction.North : (int)Direction.South)] = Piece(Other(Side), FigureType.Pawn);
             }
             if (m.Type == FigureType.KingSideCastle || m.Type == FigureType.QueenSideCastle)
             {
