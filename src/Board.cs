@@ -125,6 +125,11 @@ namespace X3
 
         public static string Name(int square) => $"{(char)('a' + square % 12 - 2)}{(char)('1' + square / 12 - 2)}";
 
+        /// <summary>
+        /// The step of a pawn of the colour.
+        /// </summary>
+        public static int Forward(FigureColour colour) => colour == FigureColour.White ? (int)Direction.North : (int)Direction.South;
+
         private static int At(int file, int rank) => (rank + 2) * 12 + file + 2;
 
         private static int[] Steps(params Direction[] directions) => directions.Select(d => (int)d).ToArray();
@@ -169,7 +174,7 @@ namespace X3
         private List<Move> Pseudo(bool captures, bool quiets)
         {
             List<Move> moves = new List<Move>();
-            int forward = Side == FigureColour.White ? (int)Direction.North : (int)Direction.South;
+            int forward = Forward(Side);
             for (int from = 26; from < 118; from++)
             {
                 int p = Squares[from];
@@ -255,7 +260,7 @@ namespace X3
 
         private bool Attacked(int square, FigureColour by)
         {
-            int pawn = Piece(by, FigureType.Pawn), back = by == FigureColour.White ? (int)Direction.South : (int)Direction.North;
+            int pawn = Piece(by, FigureType.Pawn), back = -Forward(by);
             if (Squares[square + back - 1] == pawn || Squares[square + back + 1] == pawn || KnightSteps.Any(s => Squares[square + s] == Piece(by, FigureType.Knight)))
             {
                 return true;
@@ -281,7 +286,7 @@ namespace X3
 
         public void Make(Move m)
         {
-            int p = Squares[m.From], forward = Side == FigureColour.White ? (int)Direction.North : (int)Direction.South;
+            int p = Squares[m.From], forward = Forward(Side);
             bool pawn = (p & 7) == (int)FigureType.Pawn;
             undos.Add((m, Squares[m.To], Castling, EnPassant, HalfMoves, Hash));
             HalfMoves = pawn || Squares[m.To] != 0 ? 0 : HalfMoves + 1;
@@ -323,7 +328,7 @@ namespace X3
             Squares[m.To] = u.Captured;
             if ((p & 7) == (int)FigureType.Pawn && m.To == u.EnPassant)
             {
-                Squares[m.To - (Side == FigureColour.White ? (int)Direction.North : (int)Direction.South)] = Piece(Other(Side), FigureType.Pawn);
+                Squares[m.To - Forward(Side)] = Piece(Other(Side), FigureType.Pawn);
             }
             if (m.Type == FigureType.KingSideCastle || m.Type == FigureType.QueenSideCastle)
             {

@@ -45,7 +45,7 @@ namespace X3
                 }
                 FigureType type = (FigureType)(p & 7);
                 bool white = p >> 3 == (int)FigureColour.White;
-                int file = square % 12 - 2, rank = white ? square / 12 - 2 : 9 - square / 12, forward = white ? (int)Direction.North : (int)Direction.South;
+                int file = square % 12 - 2, rank = white ? square / 12 - 2 : 9 - square / 12, forward = Board.Forward((FigureColour)(p >> 3));
                 // 0 in a corner up to 6 on the four central squares.
                 int centre = 7 - (Math.Abs(2 * file - 7) + Math.Abs(2 * rank - 7)) / 2;
                 int value = Values[(int)type];
